@@ -403,8 +403,9 @@ namespace Sandbox.Game.World
                     {
                         DisplayName = words[1],
                         BlocksCount = int.Parse(words[2], CultureInfo.InvariantCulture),
+                        // Grids face +X, across the character's first view.
                         WorldMatrix = MatrixD.CreateWorld(
-                            new Vector3D(Number(words[3]), Number(words[4]), Number(words[5])), new Vector3D(0, 0, -1), Vector3D.Up),
+                            new Vector3D(Number(words[3]), Number(words[4]), Number(words[5])), new Vector3D(1, 0, 0), Vector3D.Up),
                     };
                     grid.Physics.IsStatic = words[0] == "station";
                     MyEntities.Add(grid);
