@@ -13,14 +13,8 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
             out Vector3D shown, out Vector3D shownForward)
         {
             shown = shownForward = new Vector3D();
-            var indexB = s_camera.IndexAt(seqB);
-            if (indexB < 0)
+            if (!Pick(s_camera, seqA, seqB, alpha, out var indexA, out var indexB, out var weight))
                 return;
-            var indexA = s_camera.IndexAt(seqA);
-            if (indexA < 0)
-                indexA = indexB;
-            // The same weights as ApplyObjects: a cut shows the older sample, a lone one itself.
-            var weight = indexA != indexB && s_camera.CutBetween(indexA, indexB) ? 0.0 : (indexA == indexB ? 1.0 : alpha);
             ref var a = ref s_camera.At(indexA);
             ref var b = ref s_camera.At(indexB);
             Pose.Blend(ref a.World, ref b.World, weight, out var world);
@@ -53,6 +47,21 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
             RenderAccess.SetupCameraMatrices(s_cameraMessage);
             shown = position;
             shownForward = world.Forward;
+        }
+
+        /// <summary>
+        /// The samples at or before the two frames and the newer one's weight, as ApplyObjects
+        /// picks them: a cut between them shows the older unblended, a lone sample itself.
+        /// </summary>
+        private static bool Pick<T>(SampleRing<T> samples, long seqA, long seqB, double alpha,
+            out int indexA, out int indexB, out double weight)
+        {
+            indexB = samples.IndexAt(seqB);
+            indexA = samples.IndexAt(seqA);
+            if (indexA < 0)
+                indexA = indexB;
+            weight = indexA != indexB && samples.CutBetween(indexA, indexB) ? 0.0 : (indexA == indexB ? 1.0 : alpha);
+            return indexB >= 0;
         }
     }
 }

@@ -11,13 +11,8 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
             foreach (var track in s_characters.Values)
             {
                 var samples = track.Samples;
-                var indexB = samples.IndexAt(seqB);
-                if (indexB < 0)
+                if (!Pick(samples, seqA, seqB, alpha, out var indexA, out var indexB, out var weight))
                     continue;
-                var indexA = samples.IndexAt(seqA);
-                if (indexA < 0)
-                    indexA = indexB;
-                var weight = indexA != indexB && samples.CutBetween(indexA, indexB) ? 0.0 : (indexA == indexB ? 1.0 : alpha);
 
                 var actor = track.Actor;
                 if (actor == null || actor.IsDestroyed || actor.ID != track.Id)
