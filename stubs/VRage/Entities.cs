@@ -1,6 +1,6 @@
 // Stand-in for the game's entities: the entity base with its render object, subparts, grids with
-// physics that move by their velocities, the character with its turn, bones and hand tool, and
-// the spectator camera. Each entity sends its own render messages, as the game's do.
+// physics that move by their velocities, and the hand tool with its subpart (the character and
+// the spectator are in Game.cs). Each entity sends its own render messages, as the game's do.
 namespace VRage.ModAPI
 {
     public interface IMyEntity
