@@ -52,7 +52,7 @@ internal sealed class Settings
 
     public bool AutoMouseAlternate { get; private set; }
 
-    private static PropertyInfo[] Keys => typeof(Settings).GetProperties(BindingFlags.Public | BindingFlags.Instance);
+    private static readonly PropertyInfo[] s_keys = typeof(Settings).GetProperties(BindingFlags.Public | BindingFlags.Instance);
 
     // '[Section]' headings only group the keys; keys match by name, ignoring case. A missing file
     // gives the defaults; a bad line is warned about and keeps the default.
@@ -75,7 +75,7 @@ internal sealed class Settings
             }
 
             string key = separator > 0 ? line.Substring(0, separator).Trim() : line;
-            PropertyInfo property = Keys.FirstOrDefault(p => string.Equals(p.Name, key, StringComparison.OrdinalIgnoreCase));
+            PropertyInfo property = s_keys.FirstOrDefault(p => string.Equals(p.Name, key, StringComparison.OrdinalIgnoreCase));
             if (separator <= 0 || property == null)
             {
                 Log.Warning($"Settings: line {number} of {path}: unknown key '{key}', ignored.");
@@ -97,7 +97,7 @@ internal sealed class Settings
     }
 
     public override string ToString() =>
-        "settings: " + string.Join(", ", Keys.Select(p => p.Name + " = " + Format(p.GetValue(this))));
+        "settings: " + string.Join(", ", s_keys.Select(p => p.Name + " = " + Format(p.GetValue(this))));
 
     private static object Parse(Type type, string text)
     {
