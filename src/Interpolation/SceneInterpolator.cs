@@ -148,10 +148,10 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
             {
                 var sys = RenderAccess.NowTicks();
                 // A frame arriving less than StallSeconds (40 ms) after the last draw, and not
-                // skipped, is reported to the clock as not stalled; a longer gap counts as a
-                // stall.
-                var stalled = !skipped && PresentationClock.Seconds(sys - s_lastDrawTicks) < StallSeconds;
-                var seq = s_clock.OnFrame(frame.UpdateTimestamp.Ticks, sys, stalled);
+                // skipped, gives the clock a latency sample; a longer gap counts as a stall and
+                // gives none.
+                var measureLatency = !skipped && PresentationClock.Seconds(sys - s_lastDrawTicks) < StallSeconds;
+                var seq = s_clock.OnFrame(frame.UpdateTimestamp.Ticks, sys, measureLatency);
                 s_frames++;
                 foreach (var messageBase in frame.RenderInput)
                 {
