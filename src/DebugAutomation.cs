@@ -64,7 +64,7 @@ internal static class DebugAutomation
                 // Session loading must run on the game thread, so it is queued there; this thread
                 // only polls for the result.
                 MySandboxGame.Static.Invoke(
-                    () => MySessionLoader.LoadSingleplayerSession(world), "SpaceEngineers.HighFPSFix");
+                    () => MySessionLoader.LoadSingleplayerSession(world), Plugin.Name);
                 // Motion, equipping and mouse automation still run after a timeout, so they may
                 // find no session or character.
                 if (!WaitUntil(() => MySession.Static != null && MySession.Static.Ready, TimeSpan.FromMinutes(5)))
@@ -169,7 +169,7 @@ internal static class DebugAutomation
                     center + new Vector3D(radius, radius * 0.2, 0));
                 Log.Info($"Debug: spectator orbit, radius {radius} m, {period} s per turn.");
             }
-        }, "SpaceEngineers.HighFPSFix");
+        }, Plugin.Name);
 
         // The -1 and int.MaxValue arguments make this run every frame with no practical end;
         // velocities are set again each frame so damping or collisions do not stop the grid.
@@ -200,7 +200,7 @@ internal static class DebugAutomation
             // above the center.
             camera.Position = center + new Vector3D(Math.Cos(angle) * radius, radius * 0.2, Math.Sin(angle) * radius);
             camera.SetTarget(center, Vector3D.Up);
-        }, "SpaceEngineers.HighFPSFix", -1, int.MaxValue);
+        }, Plugin.Name, -1, int.MaxValue);
     }
 
     // Picks the grid with the most blocks among those that can move.
@@ -252,7 +252,7 @@ internal static class DebugAutomation
             // or none.
             character.SwitchToWeapon(hand.Id);
             Log.Info($"Debug: equipping {hand.Id} (now holding {(character.CurrentWeapon as MyEntity)?.GetType().Name ?? "nothing yet"}).");
-        }, "SpaceEngineers.HighFPSFix");
+        }, Plugin.Name);
     }
 
     /// <summary>

@@ -108,7 +108,7 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
                 if (s_mouseLookWanted)
                 {
                     s_mouseTrace = new StreamWriter(Path.Combine(settings.TracePath, "mouse.csv"), false, new UTF8Encoding(false), 1 << 16);
-                    s_mouseTrace.WriteLine("seq,counts_x,counts_y,dx,dy,yaw,pitch,elevation,yaw_scale,pitch_scale,yaw_attached,pitch_attached");
+                    s_mouseTrace.WriteLine(MouseLead.TraceHeader);
                     MouseLead.Trace = s_mouseTrace;
                 }
             }

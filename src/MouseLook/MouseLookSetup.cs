@@ -49,7 +49,7 @@ namespace SpaceEngineers.HighFPSFix.MouseLook
                     // Set in finally so the wait ends even when preparing a hook throws.
                     done.Set();
                 }
-            }, "SpaceEngineers.HighFPSFix");
+            }, Plugin.Name);
             // The invoked delegate only runs when the update loop services it, so a stalled loop
             // would otherwise block forever.
             if (!done.Wait(TimeSpan.FromMinutes(5)))
