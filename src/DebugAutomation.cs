@@ -13,6 +13,8 @@ using Sandbox.Game.Entities.Character;
 using Sandbox.Game.Screens;
 using Sandbox.Game.World;
 using Sandbox.Graphics.GUI;
+using SpaceEngineers.HighFPSFix.Interpolation;
+using SpaceEngineers.HighFPSFix.MouseLook;
 using VRage;
 using VRage.Game;
 using VRage.Game.Entity;
@@ -88,12 +90,12 @@ internal static class DebugAutomation
 
                 if (settings.AutoFocus)
                 {
-                    SpaceEngineers.HighFPSFix.MouseLook.MouseAutomation.RequestFocus();
+                    MouseAutomation.RequestFocus();
                 }
 
                 if (settings.AutoMouseSpeed > 0)
                 {
-                    SpaceEngineers.HighFPSFix.MouseLook.MouseAutomation.Start(settings.AutoMouseSpeed, settings.AutoMouseAlternate);
+                    MouseAutomation.Start(settings.AutoMouseSpeed, settings.AutoMouseAlternate);
                 }
             }
 
@@ -104,7 +106,7 @@ internal static class DebugAutomation
 
                 // The interpolator is shut down before the exit request, so its hooks stop work
                 // before the game tears down.
-                SpaceEngineers.HighFPSFix.Interpolation.SceneInterpolator.Shutdown();
+                SceneInterpolator.Shutdown();
 
                 // Ask the game to exit, wait a little, then end the process.
                 MySandboxGame.ExitThreadSafe();
@@ -151,8 +153,7 @@ internal static class DebugAutomation
                     center = grid.PositionComp.GetPosition();
                     // The pushed grid's render object is traced by the interpolator so its motion
                     // shows up in its diagnostics.
-                    SpaceEngineers.HighFPSFix.Interpolation.SceneInterpolator.TraceObjectId =
-                        grid.Render.GetRenderObjectID();
+                    SceneInterpolator.TraceObjectId = grid.Render.GetRenderObjectID();
                     Log.Info($"Debug: pushing {grid.DisplayName} ({grid.BlocksCount} blocks) at {settings.AutoPushSpeed} m/s, {settings.AutoPushSpin} deg/s.");
                 }
                 else
@@ -164,7 +165,7 @@ internal static class DebugAutomation
             if (period > 0)
             {
                 session?.SetCameraController(
-                    VRage.Game.MyCameraControllerEnum.Spectator,
+                    MyCameraControllerEnum.Spectator,
                     null,
                     center + new Vector3D(radius, radius * 0.2, 0));
                 Log.Info($"Debug: spectator orbit, radius {radius} m, {period} s per turn.");

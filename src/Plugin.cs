@@ -6,6 +6,8 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using SpaceEngineers.HighFPSFix.Interpolation;
+using SpaceEngineers.HighFPSFix.MouseLook;
 
 // Entry point of the managed part. The native side passes the address of its function
 // table, the plugin directory and the ini path as one string.
@@ -82,13 +84,13 @@ public static class Plugin
             {
                 RenderHooks.Install(renderer);
                 RenderRate.Apply(Settings);
-                if (SpaceEngineers.HighFPSFix.Interpolation.SceneInterpolator.MouseLookWanted)
+                if (SceneInterpolator.MouseLookWanted)
                 {
                     try
                     {
                         // A failure here disables only mouse look; the other render hooks stay in
                         // place.
-                        SpaceEngineers.HighFPSFix.MouseLook.MouseLookSetup.Install();
+                        MouseLookSetup.Install();
                     }
                     catch (Exception exception)
                     {

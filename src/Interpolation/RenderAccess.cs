@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using VRage.Library.Utils;
 using VRage.Render.Scene;
 using VRageMath;
@@ -73,7 +74,7 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
         {
             // Forces compilation so the returned pointer is to the compiled code rather than a
             // stub.
-            System.Runtime.CompilerServices.RuntimeHelpers.PrepareMethod(method.MethodHandle);
+            RuntimeHelpers.PrepareMethod(method.MethodHandle);
             return method.MethodHandle.GetFunctionPointer();
         }
     }
