@@ -35,10 +35,10 @@ internal static partial class Detour
         // compile later.
         RuntimeHelpers.PrepareMethod(method.MethodHandle);
 
-        byte* code = (byte*)(void*)method.MethodHandle.GetFunctionPointer();
+        byte* code = (byte*)method.MethodHandle.GetFunctionPointer();
         // At most eight hops, so a cycle of stubs cannot loop forever; any unrecognized byte
         // pattern is taken as the body start.
-        for (int hops = 0; hops < 8 && (nuint)code != 0; hops++)
+        for (int hops = 0; hops < 8 && code != null; hops++)
         {
             if (code[0] == 0xE9)
             {
@@ -58,7 +58,7 @@ internal static partial class Detour
             else if (code[0] == 0x48 && code[1] == 0xB8 && code[10] == 0xFF && code[11] == 0xE0)
             {
                 // mov rax, imm64; jmp rax
-                code = (byte*)(*(nint*)(code + 2));
+                code = *(byte**)(code + 2);
             }
             else
             {
@@ -72,12 +72,12 @@ internal static partial class Detour
     // Hooks the target's native code and returns a pointer to the original body.
     public static IntPtr Install(MethodBase target, MethodBase detour)
     {
-        IntPtr original = Create(target, detour, out IntPtr target_code);
+        IntPtr original = Create(target, detour, out IntPtr targetCode);
         // Applying the queue also enables any hooks already created but not yet applied.
         int status = NativeApi.ApplyQueued();
         if (status != 0)
         {
-            NativeApi.RemoveHook(target_code);
+            NativeApi.RemoveHook(targetCode);
             throw new DetourException($"enabling the hook failed (MinHook status {status})");
         }
 
@@ -121,7 +121,7 @@ internal static partial class Detour
     private static unsafe string Bytes(IntPtr address)
     {
         var text = new StringBuilder(64);
-        byte* code = (byte*)(void*)address;
+        byte* code = (byte*)address;
         // Reads 16 bytes at the address, only for the debug log.
         for (int i = 0; i < 16; i++)
         {
@@ -141,26 +141,26 @@ internal static partial class Detour
             throw new DetourException($"detour {Describe(detour)} must be static");
         }
 
-        ParameterInfo[] target_parameters = target.GetParameters();
-        ParameterInfo[] detour_parameters = detour.GetParameters();
+        ParameterInfo[] targetParameters = target.GetParameters();
+        ParameterInfo[] detourParameters = detour.GetParameters();
         // An instance target receives 'this' as a hidden first argument, so the detour takes it as
         // an extra leading parameter.
         int self = target.IsStatic ? 0 : 1;
 
-        if (detour_parameters.Length != target_parameters.Length + self)
+        if (detourParameters.Length != targetParameters.Length + self)
         {
             throw new DetourException($"parameter count mismatch for {Describe(target)}");
         }
 
-        if (!target.IsStatic && detour_parameters[0].ParameterType.IsValueType)
+        if (!target.IsStatic && detourParameters[0].ParameterType.IsValueType)
         {
             throw new DetourException($"'this' of {Describe(target)} must be a reference");
         }
 
-        for (int index = 0; index < target_parameters.Length; index++)
+        for (int index = 0; index < targetParameters.Length; index++)
         {
-            Type expected = target_parameters[index].ParameterType;
-            Type actual = detour_parameters[index + self].ParameterType;
+            Type expected = targetParameters[index].ParameterType;
+            Type actual = detourParameters[index + self].ParameterType;
             if (expected == actual)
             {
                 continue;
@@ -176,10 +176,10 @@ internal static partial class Detour
                 $"parameter {index} of {Describe(target)}: {expected} vs {actual}");
         }
 
-        Type expected_return = (target as MethodInfo)?.ReturnType ?? typeof(void);
-        Type actual_return = (detour as MethodInfo)?.ReturnType ?? typeof(void);
+        Type expectedReturn = (target as MethodInfo)?.ReturnType ?? typeof(void);
+        Type actualReturn = (detour as MethodInfo)?.ReturnType ?? typeof(void);
         // Return types must match exactly; object is not accepted here as it is for parameters.
-        if (expected_return != actual_return)
+        if (expectedReturn != actualReturn)
         {
             throw new DetourException($"return type mismatch for {Describe(target)}");
         }
@@ -197,7 +197,7 @@ internal static partial class Detour
                 nameof(SelfTestDetour), BindingFlags.Static | BindingFlags.NonPublic);
 
             // The hook stays installed afterwards; only SelfTestTarget is affected.
-            s_selfTestOriginal = (delegate*<int, int>)(void*)Install(target, detour);
+            s_selfTestOriginal = (delegate*<int, int>)Install(target, detour);
             int result = SelfTestTarget(4);
             // Expects 50 from input 4; the target alone returns 5, so any other value means the
             // call did not go through the detour.

@@ -20,8 +20,8 @@ internal sealed class HookTransaction : IDisposable
     {
         // A hook that fails to be created throws before being added, so the list holds only
         // created hooks.
-        IntPtr original = Detour.Create(target, detour, out IntPtr target_code);
-        m_targets.Add(target_code);
+        IntPtr original = Detour.Create(target, detour, out IntPtr targetCode);
+        m_targets.Add(targetCode);
         return original;
     }
 

@@ -46,11 +46,11 @@ internal static unsafe partial class NativeApi
             return $"native API version {version}, expected {ExpectedVersion}";
         }
 
-        s_createHook = (delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr*, int>)(void*)*(IntPtr*)(source + 8);
-        s_applyQueued = (delegate* unmanaged[Cdecl]<int>)(void*)*(IntPtr*)(source + 16);
-        s_removeHook = (delegate* unmanaged[Cdecl]<IntPtr, int>)(void*)*(IntPtr*)(source + 24);
-        s_log = (delegate* unmanaged[Cdecl]<int, char*, void>)(void*)*(IntPtr*)(source + 32);
-        s_diagnosticsEnabled = (delegate* unmanaged[Cdecl]<int>)(void*)*(IntPtr*)(source + 40);
+        s_createHook = (delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr*, int>)*(IntPtr*)(source + 8);
+        s_applyQueued = (delegate* unmanaged[Cdecl]<int>)*(IntPtr*)(source + 16);
+        s_removeHook = (delegate* unmanaged[Cdecl]<IntPtr, int>)*(IntPtr*)(source + 24);
+        s_log = (delegate* unmanaged[Cdecl]<int, char*, void>)*(IntPtr*)(source + 32);
+        s_diagnosticsEnabled = (delegate* unmanaged[Cdecl]<int>)*(IntPtr*)(source + 40);
         return null;
     }
 }
