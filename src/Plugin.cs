@@ -32,7 +32,7 @@ public static class Plugin
         Dictionary<string, string> parameters = ParseArguments(argument);
         if (NativeApi.Bind(parameters.TryGetValue("api", out string api)
             ? new IntPtr(long.Parse(api.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture))
-            : IntPtr.Zero) is string error)
+            : IntPtr.Zero) != null)
         {
             // Nothing is logged on this path, since logging needs a bound table.
             return (int)StartResult.BadNativeApi;

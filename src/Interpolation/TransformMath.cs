@@ -14,7 +14,7 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
         /// Shared limit for a "sharp turn": rotations between two ticks larger than this count as
         /// discontinuous.
         /// </summary>
-        public const double MaxRotationRadians = 1.5707963267948966; // 90 degrees
+        public const double MaxRotationRadians = Math.PI / 2; // 90 degrees
 
         public static double Clamp01(double value) => value < 0.0 ? 0.0 : (value > 1.0 ? 1.0 : value);
 
@@ -57,7 +57,7 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
         {
             // An undecomposable pair reports the largest possible angle, so any threshold check
             // treats it as a sharp turn.
-            if (!Decompose(ref a, out Quat qa, out Vec _) || !Decompose(ref b, out Quat qb, out Vec __))
+            if (!Decompose(ref a, out Quat qa, out _) || !Decompose(ref b, out Quat qb, out _))
                 return Math.PI;
             // Abs folds q and -q, which describe the same rotation, onto one angle; Min guards
             // Acos against a dot just above 1 from rounding.

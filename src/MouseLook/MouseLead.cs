@@ -301,7 +301,7 @@ namespace SpaceEngineers.HighFPSFix.MouseLook
         /// </summary>
         private static bool AtPitchLimit(double elevation, long counts)
         {
-            // Elevation bounds in radians near straight up and straight down.
+            // Elevation bounds in radians near straight up and straight down, 88.5 and -89.4 degrees.
             bool up = elevation > 1.544616388014982;
             bool down = elevation < -1.5603243512829308;
             // Without a scale the direction of push is unknown, so any clamp position counts.
