@@ -115,7 +115,7 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
             // Tracing alone keeps the clock running, even with interpolation off.
             s_observe = s_enabled || s_trace != null;
             Log.Info("Interpolation " + (s_enabled ? "on" : "off") + ": camera " + s_camerasOn + ", objects " + s_objectsOn
-                     + ", characters " + s_charactersOn + ", " + "mouse look " + (s_mouseLookWanted ? "wanted" : "off") + ".");
+                     + ", characters " + s_charactersOn + ", mouse look " + (s_mouseLookWanted ? "wanted" : "off") + ".");
         }
 
         public static bool MouseLookWanted { get { return s_mouseLookWanted; } }
@@ -146,12 +146,12 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
             if (!s_observe) return;
             try
             {
-                var sys = RenderAccess.NowTicks();
+                var nowTicks = RenderAccess.NowTicks();
                 // A frame arriving less than StallSeconds (40 ms) after the last draw, and not
                 // skipped, gives the clock a latency sample; a longer gap counts as a stall and
                 // gives none.
-                var measureLatency = !skipped && PresentationClock.Seconds(sys - s_lastDrawTicks) < StallSeconds;
-                var seq = s_clock.OnFrame(frame.UpdateTimestamp.Ticks, sys, measureLatency);
+                var measureLatency = !skipped && PresentationClock.Seconds(nowTicks - s_lastDrawTicks) < StallSeconds;
+                var seq = s_clock.OnFrame(frame.UpdateTimestamp.Ticks, nowTicks, measureLatency);
                 s_frames++;
                 foreach (var messageBase in frame.RenderInput)
                 {
@@ -234,13 +234,13 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
             var t0 = Stopwatch.GetTimestamp();
             try
             {
-                var sys = RenderAccess.NowTicks();
+                var nowTicks = RenderAccess.NowTicks();
                 // The very first draw has no previous timestamp and passes an elapsed time of 0.
-                var elapsedSinceDraw = s_lastDrawTicks != 0 ? PresentationClock.Seconds(sys - s_lastDrawTicks) : 0.0;
-                s_lastDrawTicks = sys;
+                var elapsedSinceDraw = s_lastDrawTicks != 0 ? PresentationClock.Seconds(nowTicks - s_lastDrawTicks) : 0.0;
+                s_lastDrawTicks = nowTicks;
                 // Until the clock has two samples to place the draw between, nothing is applied,
                 // counted or traced.
-                if (!s_clock.Evaluate(sys, out var seqA, out var seqB, out var alpha))
+                if (!s_clock.Evaluate(nowTicks, out var seqA, out var seqB, out var alpha))
                     return;
 
                 if (s_mouseLookOn && MouseLead.WantsInput)
@@ -283,25 +283,19 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
                     {
                         var actor = MyIDTracker.FindByID(TraceObjectId);
                         if (actor != null)
-                        {
-                            var m = actor.WorldMatrix;
-                            trackedPos = m.Translation;
-                        }
+                            trackedPos = actor.WorldMatrix.Translation;
                     }
                     var up = MouseLead.LastUp;
                     var ownerForward = new Vector3D();
                     // The root of the first owner, at most eight steps up.
-                    var deepest = s_latestOwners != null && s_latestOwners.Length > 0 ? MyIDTracker.FindByID(s_latestOwners[0]) : null;
-                    for (var i = 0; deepest != null && deepest.Parent != null && i < 8; i++)
-                        deepest = deepest.Parent as MyActor;
-                    if (deepest != null)
-                    {
-                        var m = deepest.WorldMatrix;
-                        ownerForward = m.Forward;
-                    }
+                    var root = s_latestOwners != null && s_latestOwners.Length > 0 ? MyIDTracker.FindByID(s_latestOwners[0]) : null;
+                    for (var i = 0; root != null && root.Parent != null && i < 8; i++)
+                        root = root.Parent as MyActor;
+                    if (root != null)
+                        ownerForward = root.WorldMatrix.Forward;
                     s_trace.WriteLine(string.Format(CultureInfo.InvariantCulture,
                         "{0:F6},{1:F5},{2},{3},{4:F4},{5:F4},{6:F4},{7:F4},{8:F7},{9:F7},{10:F7},{11},{12:F1},{13:F4},{14:F4},{15:F4},{16},{17},{18:E5},{19:E5},{20:F6},{21:F6},{22:F6},{23},{24:F7},{25:F7},{26:F7}",
-                        PresentationClock.Seconds(sys), s_clock.LastDelay, seqA, seqB, alpha,
+                        PresentationClock.Seconds(nowTicks), s_clock.LastDelay, seqA, seqB, alpha,
                         shown.X, shown.Y, shown.Z, shownForward.X, shownForward.Y, shownForward.Z,
                         s_activeObjects.Count, applyTicks * 1e6 / Stopwatch.Frequency,
                         trackedPos.X, trackedPos.Y, trackedPos.Z, s_readX, s_readY,
@@ -613,10 +607,10 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
             s_drawIndex++;
             if (s_leadActive && s_leadOwners != null)
             {
-                foreach (var entity in s_leadOwners)
+                foreach (var ownerId in s_leadOwners)
                 {
                     // Lead the owner's root, at most eight steps up.
-                    var actor = MyIDTracker.FindByID(entity);
+                    var actor = MyIDTracker.FindByID(ownerId);
                     for (var i = 0; actor != null && actor.Parent != null && i < 8; i++)
                         actor = actor.Parent as MyActor;
                     if (actor == null || actor.IsDestroyed) continue;
@@ -633,12 +627,11 @@ namespace SpaceEngineers.HighFPSFix.Interpolation
                     owner.Draw = s_drawIndex;
                     var resolved = ResolveOwner(owner);
                     if (resolved == null || resolved.Children.Count > OwnerMaxChildren) continue;
-                    var linkedWorld = resolved.WorldMatrix;
+                    var actual = resolved.WorldMatrix;
                     // Roots farther than OwnerMaxDistance from the pivot (compared squared, 5 m
                     // gives 25) or with more than OwnerMaxChildren children are left alone.
-                    if (Vector3D.DistanceSquared(linkedWorld.Translation, s_leadPivot) > OwnerMaxDistance * OwnerMaxDistance) continue;
+                    if (Vector3D.DistanceSquared(actual.Translation, s_leadPivot) > OwnerMaxDistance * OwnerMaxDistance) continue;
 
-                    var actual = resolved.WorldMatrix;
                     // If the actor still shows exactly what was written last draw, the lead is
                     // reapplied from the stored base rather than compounded onto the previous
                     // write; otherwise the renderer has moved it and its new pose becomes the
